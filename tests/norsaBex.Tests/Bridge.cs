@@ -63,10 +63,18 @@ namespace norsaBex.Tests
         public static Bridge Connected(string address)
         {
             var bridge = new Bridge();
-            bridge.Start(address, address);
-            Assert.Equal(0, bridge.ReadFrame(out var body));
-            Assert.Equal(1, body[0]);
-            return bridge;
+            try
+            {
+                bridge.Start(address, address);
+                Assert.Equal(0, bridge.ReadFrame(out var body));
+                Assert.Equal(1, body[0]);
+                return bridge;
+            }
+            catch
+            {
+                bridge.Dispose();
+                throw;
+            }
         }
 
         public string WaitForExit()
