@@ -34,7 +34,10 @@ namespace norsaBex
         {
             try
             {
-                _streamRead.Clear();
+                lock (_lock)
+                {
+                    _streamRead.Clear();
+                }
                 _stream?.Close();  //close的时候会触发OnDisconnected事件
                 _client?.Close();
                 _client?.Dispose();
@@ -118,15 +121,6 @@ namespace norsaBex
         private void EndAsyncRead(IAsyncResult iResult)
         {
             byte[] _buffer = iResult.AsyncState as byte[];
-            if (_buffer != null)
-            {
-                // 检测null数据
-                if (_buffer.All(x => x == 0))
-                {
-                    this.OnDisconnected?.Invoke(this, EventArgs.Empty);
-                    return;
-                }
-            }
             try
             {
                 if (_buffer != null)
@@ -134,6 +128,12 @@ namespace norsaBex
                     if (this._stream != null)
                     {
                         var Length = this._stream.EndRead(iResult);
+                        // 读到0字节表示连接断开
+                        if (Length == 0)
+                        {
+                            this.OnDisconnected?.Invoke(this, EventArgs.Empty);
+                            return;
+                        }
 
                         // With no handler attached, the bytes just read are dropped rather than
                         // buffered.
@@ -142,14 +142,17 @@ namespace norsaBex
                             byte[] data = new byte[Length];
                             System.Array.Copy(_buffer, 0, data, 0, Length);
 
-                            this._streamRead.AddRange(data);
-                            // The handler always sees earlier unconsumed bytes followed by the new
-                            // ones.
-                            var byteCount = this.OnDataReceived(this._streamRead.ToArray());
+                            lock (this._lock)
+                            {
+                                this._streamRead.AddRange(data);
+                                // The handler always sees earlier unconsumed bytes followed by the new
+                                // ones.
+                                var byteCount = this.OnDataReceived(this._streamRead.ToArray());
 
-                            // The count is clamped to 0..Count, so a negative or oversized return
-                            // cannot throw; bytes past it stay for the next read.
-                            this._streamRead.RemoveRange(0, Math.Min(this._streamRead.Count, Math.Max(0, byteCount)));
+                                // The count is clamped to 0..Count, so a negative or oversized return
+                                // cannot throw; bytes past it stay for the next read.
+                                this._streamRead.RemoveRange(0, Math.Min(this._streamRead.Count, Math.Max(0, byteCount)));
+                            }
                         }
                     }
                 }

@@ -53,6 +53,9 @@ namespace norsaBex.Tests
             bridge.Device.Send(Encoding.ASCII.GetBytes("abc"));
             Assert.Equal(2, bridge.ReadFrame(out var body));
             Assert.Equal("abc", Encoding.UTF8.GetString(body));
+            bridge.Device.Send(new byte[2]);
+            Assert.Equal(2, bridge.ReadFrame(out body));
+            Assert.Equal(new byte[2], body);
         }
 
         [Fact]
