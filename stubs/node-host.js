@@ -5,7 +5,9 @@ const net = require('net');
 const os = require('os');
 const readline = require('readline');
 
-const le = os.endianness() === 'LE';
+// Frames use the machine's byte order, as the program writes them.
+const readInt32 = `readInt32${os.endianness()}`;
+const writeInt32 = `writeInt32${os.endianness()}`;
 let socket = null;
 
 const server = net.createServer((connection) => {
@@ -15,11 +17,11 @@ const server = net.createServer((connection) => {
   connection.on('data', (chunk) => {
     buffered = Buffer.concat([buffered, chunk]);
     while (buffered.length >= 4) {
-      const length = le ? buffered.readInt32LE(0) : buffered.readInt32BE(0);
+      const length = buffered[readInt32](0);
       if (buffered.length < 4 + length) {
         break;
       }
-      const action = le ? buffered.readInt32LE(4) : buffered.readInt32BE(4);
+      const action = buffered[readInt32](4);
       const body = buffered.subarray(8, 4 + length);
       console.log(`action ${action} hex [${body.toString('hex')}] text ${JSON.stringify(body.toString('utf8'))}`);
       buffered = buffered.subarray(4 + length);
@@ -38,8 +40,8 @@ readline.createInterface({ input: process.stdin }).on('line', (line) => {
   }
   const body = Buffer.from(match[2], 'utf8');
   const header = Buffer.alloc(8);
-  (le ? header.writeInt32LE : header.writeInt32BE).call(header, 4 + body.length, 0);
-  (le ? header.writeInt32LE : header.writeInt32BE).call(header, Number(match[1]), 4);
+  header[writeInt32](4 + body.length, 0);
+  header[writeInt32](Number(match[1]), 4);
   socket.write(Buffer.concat([header, body]));
 }).on('close', () => {
   if (socket) {
