@@ -89,7 +89,7 @@ namespace norsaBex
 
             return IsReady;
         }
-        private void HandleRequests(object that, BluetoothWin32AuthenticationEventArgs e)
+        private void HandleRequests(object sender, BluetoothWin32AuthenticationEventArgs e)
         {
             e.Confirm = e.Device != null
                 && BluetoothAddress.TryParse(_address, out var expectedAddress)
