@@ -110,9 +110,9 @@ namespace norsaBex
 
             // Example: action 1 with one data byte gives prefix 5, so the frame is 4 + 4 + 1 = 9
             // bytes. Integers use machine byte order.
-            var headerSize = this._headerSize + data.Length;
+            var lengthPrefix = this._headerSize + data.Length;
             var sendData = new List<byte>();
-            sendData.AddRange(BitConverter.GetBytes(headerSize));
+            sendData.AddRange(BitConverter.GetBytes(lengthPrefix));
             sendData.AddRange(BitConverter.GetBytes(action));
             sendData.AddRange(data);
 
@@ -148,16 +148,16 @@ namespace norsaBex
                         // buffered.
                         while (list.Count >= this._headerSize)
                         {
-                            var length2 = BitConverter.ToInt32(list.Take(4).ToArray(), 0);
-                            if (list.Count < length2 + this._headerSize)
+                            var lengthPrefix = BitConverter.ToInt32(list.Take(4).ToArray(), 0);
+                            if (list.Count < lengthPrefix + this._headerSize)
                             {
                                 break;
                             }
 
                             // The body still starts with the 4-byte action that processCmd reads.
-                            var body = list.Skip(this._headerSize).Take(length2).ToArray();
+                            var body = list.Skip(this._headerSize).Take(lengthPrefix).ToArray();
 
-                            list = list.Skip(length2 + this._headerSize).ToList();
+                            list = list.Skip(lengthPrefix + this._headerSize).ToList();
                             this.processCmd(body);
                         }
                     }
