@@ -148,7 +148,7 @@ namespace norsaBex
                         // buffered.
                         while (list.Count >= this._headerSize)
                         {
-                            var lengthPrefix = BitConverter.ToInt32(list.Take(4).ToArray(), 0);
+                            var lengthPrefix = BitConverter.ToInt32(list.Take(this._headerSize).ToArray(), 0);
                             if (list.Count < lengthPrefix + this._headerSize)
                             {
                                 break;
