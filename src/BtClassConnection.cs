@@ -106,9 +106,9 @@ namespace norsaBex
                     {
                         // A fresh buffer is passed as the state object, so the callback reads from
                         // the same array the read filled.
-                        byte[] _buffer = new byte[1024];
+                        byte[] buffer = new byte[1024];
 
-                        this._stream.BeginRead(_buffer, 0, _buffer.Length, EndAsyncRead, _buffer);
+                        this._stream.BeginRead(buffer, 0, buffer.Length, EndAsyncRead, buffer);
                     }
                 }
             }
@@ -120,16 +120,16 @@ namespace norsaBex
 
         private void EndAsyncRead(IAsyncResult iResult)
         {
-            byte[] _buffer = iResult.AsyncState as byte[];
+            byte[] buffer = iResult.AsyncState as byte[];
             try
             {
-                if (_buffer != null)
+                if (buffer != null)
                 {
                     if (this._stream != null)
                     {
-                        var Length = this._stream.EndRead(iResult);
+                        var length = this._stream.EndRead(iResult);
                         // 读到0字节表示连接断开
-                        if (Length == 0)
+                        if (length == 0)
                         {
                             this.OnDisconnected?.Invoke(this, EventArgs.Empty);
                             return;
@@ -139,8 +139,8 @@ namespace norsaBex
                         // buffered.
                         if (this.OnDataReceived != null)
                         {
-                            byte[] data = new byte[Length];
-                            System.Array.Copy(_buffer, 0, data, 0, Length);
+                            byte[] data = new byte[length];
+                            System.Array.Copy(buffer, 0, data, 0, length);
 
                             lock (this._lock)
                             {
